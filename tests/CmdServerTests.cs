@@ -1,0 +1,108 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using TransCmd;
+using Xunit;
+
+// one class: CmdServer is a static singleton and the logger writes to the console
+public class CmdServerTests
+{
+    private static int FreePort()
+    {
+        using (UdpClient probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
+    }
+
+    private static StringWriter CaptureLog()
+    {
+        StringWriter log = new StringWriter();
+        System.Console.SetOut(TextWriter.Synchronized(log));
+        return log;
+    }
+
+    private static CmdServer StartServer(int port, BlockingCollection<string> received)
+    {
+        CmdServer.CreateInstance(port);
+        CmdServer server = CmdServer.Instance;
+        server.OnCmdEvent = cmd => received.Add(cmd);
+        server.start();
+        return server;
+    }
+
+    private static void SendTo(int port, string text)
+    {
+        using (UdpClient client = new UdpClient())
+        {
+            byte[] data = Encoding.UTF8.GetBytes(text);
+            client.Send(data, data.Length, new IPEndPoint(IPAddress.Loopback, port));
+        }
+    }
+
+    [Fact]
+    public void ReceivedDatagramsReachHandlerUnchangedInOrder()
+    {
+        int port = FreePort();
+        BlockingCollection<string> received = new BlockingCollection<string>();
+        CmdServer server = StartServer(port, received);
+        try
+        {
+            SendTo(port, "{\"type\":4,\"data\":\"1\"}");
+            SendTo(port, "切换语言 zh-CN");
+            string first, second;
+            Assert.True(received.TryTake(out first, 5000));
+            Assert.True(received.TryTake(out second, 5000));
+            Assert.Equal("{\"type\":4,\"data\":\"1\"}", first);
+            Assert.Equal("切换语言 zh-CN", second);
+        }
+        finally
+        {
+            server.stop(); // xunit waits for the started worker to end
+        }
+    }
+
+    [Fact]
+    public void SendCmdToRemoteDeliversTypeNumberAndData()
+    {
+        using (UdpClient remote = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            remote.Client.ReceiveTimeout = 5000;
+            int remotePort = ((IPEndPoint)remote.Client.LocalEndPoint).Port;
+            CmdServer.CreateInstance(FreePort());
+            CmdServer.Instance.SendCmdToRemote(remotePort, TransCmdType.topmost, "1");
+            CmdServer.Instance.SendCmdToRemote(remotePort, TransCmdType.sizechange, "800x600 大");
+            IPEndPoint from = null;
+            JObject topmost = JObject.Parse(Encoding.UTF8.GetString(remote.Receive(ref from)));
+            JObject sizechange = JObject.Parse(Encoding.UTF8.GetString(remote.Receive(ref from)));
+            Assert.Equal(4, (int)topmost["type"]);
+            Assert.Equal("1", (string)topmost["data"]);
+            Assert.Equal(3, (int)sizechange["type"]);
+            Assert.Equal("800x600 大", (string)sizechange["data"]);
+        }
+    }
+
+    [Fact]
+    public void ErrorsAreLoggedNotThrown()
+    {
+        using (UdpClient holder = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            int taken = ((IPEndPoint)holder.Client.LocalEndPoint).Port;
+            StringWriter log = CaptureLog();
+            CmdServer.CreateInstance(taken);
+            Assert.Contains("[ERROR]", log.ToString());
+
+            log = CaptureLog();
+            CmdServer.Instance.start();
+            Assert.Contains("[ERROR]", log.ToString());
+            Assert.DoesNotContain("cmd server start!", log.ToString());
+
+            log = CaptureLog();
+            CmdServer.Instance.SendCmdToRemote(70000, TransCmdType.forceclose, "");
+            Assert.Contains("[WARN]", log.ToString());
+        }
+    }
+}
