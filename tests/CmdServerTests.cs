@@ -1,8 +1,13 @@
+using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using TransCmd;
 using Xunit;
@@ -21,17 +26,8 @@ public class CmdServerTests
     private static StringWriter CaptureLog()
     {
         StringWriter log = new StringWriter();
-        System.Console.SetOut(TextWriter.Synchronized(log));
+        Console.SetOut(TextWriter.Synchronized(log));
         return log;
-    }
-
-    private static CmdServer StartServer(int port, BlockingCollection<string> received)
-    {
-        CmdServer.CreateInstance(port);
-        CmdServer server = CmdServer.Instance;
-        server.OnCmdEvent = cmd => received.Add(cmd);
-        server.start();
-        return server;
     }
 
     private static void SendTo(int port, string text)
@@ -48,21 +44,17 @@ public class CmdServerTests
     {
         int port = FreePort();
         BlockingCollection<string> received = new BlockingCollection<string>();
-        CmdServer server = StartServer(port, received);
-        try
-        {
-            SendTo(port, "{\"type\":4,\"data\":\"1\"}");
-            SendTo(port, "切换语言 zh-CN");
-            string first, second;
-            Assert.True(received.TryTake(out first, 5000));
-            Assert.True(received.TryTake(out second, 5000));
-            Assert.Equal("{\"type\":4,\"data\":\"1\"}", first);
-            Assert.Equal("切换语言 zh-CN", second);
-        }
-        finally
-        {
-            server.stop(); // xunit waits for the started worker to end
-        }
+        CmdServer.CreateInstance(port);
+        CmdServer.Instance.OnCmdEvent = cmd => received.Add(cmd);
+        SynchronizationContext.SetSynchronizationContext(null); // else xunit waits for the worker to end
+        CmdServer.Instance.start();
+        SendTo(port, "{\"type\":4,\"data\":\"1\"}");
+        SendTo(port, "切换语言 zh-CN");
+        string first, second;
+        Assert.True(received.TryTake(out first, 5000));
+        Assert.True(received.TryTake(out second, 5000));
+        Assert.Equal("{\"type\":4,\"data\":\"1\"}", first);
+        Assert.Equal("切换语言 zh-CN", second);
     }
 
     [Fact]
@@ -103,6 +95,29 @@ public class CmdServerTests
             log = CaptureLog();
             CmdServer.Instance.SendCmdToRemote(70000, TransCmdType.forceclose, "");
             Assert.Contains("[WARN]", log.ToString());
+        }
+    }
+
+    [Fact]
+    public void StopEndsReceivingWithOneWakeUp()
+    {
+        // the example in a fresh process, as a user runs it: once any socket has been closed in a process,
+        // the runtime ends a blocked Receive with an Interrupted error and the old flood no longer shows
+        int port = FreePort();
+        ProcessStartInfo info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "example.dll") + " " + port);
+        info.RedirectStandardInput = true;
+        info.RedirectStandardOutput = true;
+        using (Process example = Process.Start(info))
+        {
+            Assert.Contains("cmd work init done", example.StandardOutput.ReadLine());
+            SendTo(port, "location");
+            Thread.Sleep(500);
+            example.StandardInput.WriteLine(); // an empty line stops it
+            Task<string> rest = example.StandardOutput.ReadToEndAsync();
+            Assert.True(rest.Wait(10000));
+            Assert.Contains("received: location", rest.Result);
+            // the command, then one wake-up of the closed socket: an empty command, or at times an Interrupted error
+            Assert.True(Regex.Matches(rest.Result, @"received: |\[ERROR\]").Count <= 2, rest.Result);
         }
     }
 }

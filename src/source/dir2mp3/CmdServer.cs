@@ -81,9 +81,9 @@ namespace TransCmd
         {
             try
             {
+                m_serverwoker.CancelAsync();
                 m_cmdserver.Close();
                 m_cmdserver = null;
-                m_serverwoker.CancelAsync();
                 loger.Instance.Info("cmd server stop!");
             }
             catch (Exception ex)
