@@ -40,7 +40,7 @@ public class CmdServerTests
     }
 
     [Fact]
-    public void ReceivedDatagramsReachHandlerUnchangedInOrder()
+    public void ReceivedDatagramsReachHandlerUnchangedInOrderAlsoAfterRestart()
     {
         int port = FreePort();
         BlockingCollection<string> received = new BlockingCollection<string>();
@@ -55,6 +55,14 @@ public class CmdServerTests
         Assert.True(received.TryTake(out second, 5000));
         Assert.Equal("{\"type\":4,\"data\":\"1\"}", first);
         Assert.Equal("切换语言 zh-CN", second);
+
+        CmdServer.Instance.stop();
+        Thread.Sleep(500); // the worker ends on the closed socket's wake-up
+        CmdServer.Instance.start(); // again, on the same port
+        SendTo(port, "again");
+        string third;
+        do { Assert.True(received.TryTake(out third, 5000)); } while (third == "");
+        Assert.Equal("again", third);
     }
 
     [Fact]

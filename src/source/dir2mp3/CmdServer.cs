@@ -66,6 +66,7 @@ namespace TransCmd
         {
             try
             {
+                m_cmdserver = m_cmdserver ?? new UdpClient(m_serveripport);//stop closed it
                 m_serverwoker.RunWorkerAsync();
                 loger.Instance.Info("cmd server start!");
             }
