@@ -122,7 +122,7 @@ namespace TransCmd
             try
             {
                 IPEndPoint receiver = m_serveripport; //ip and port
-                while (!(m_serverwoker.CancellationPending))
+                while (!m_serverwoker.CancellationPending)
                 {  
                     try
                     {
@@ -134,7 +134,7 @@ namespace TransCmd
                             OnCmdEvent(strRecevie);
                         }
                     }
-                    catch (System.Net.Sockets.SocketException sockerr)
+                    catch (SocketException sockerr)
                     {
                         string strporterr = String.Format("{0} - {1} - {2}", sockerr.ErrorCode,
                             sockerr.SocketErrorCode, sockerr.Message);
@@ -166,8 +166,8 @@ namespace TransCmd
         {
             try
             {
-                Byte[] data = Encoding.UTF8.GetBytes(strsendbuff.ToCharArray());
-                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), remoteport);
+                Byte[] data = Encoding.UTF8.GetBytes(strsendbuff);
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Loopback, remoteport);
                 m_cmdserver.Send(data, data.Length, endPoint);
                 loger.Instance.Info(string.Format("cmd send to {0} : {1}", remoteport, strsendbuff));
             }
