@@ -30,7 +30,7 @@ namespace TransCmd
             {
                 if (instance == null)
                 {
-                    lock (m_singltonHelper)
+                    lock (m_singletonHelper)
                     {
                         if (instance == null)
                         {
@@ -58,7 +58,7 @@ namespace TransCmd
         //udpclient
         private UdpClient m_cmdserver { get; set; }
         //cmd receive work
-        private BackgroundWorker m_serverwoker { get; set; }
+        private BackgroundWorker m_serverworker { get; set; }
         /// <summary>
         /// start cmd
         /// </summary>
@@ -67,7 +67,7 @@ namespace TransCmd
             try
             {
                 m_cmdserver = m_cmdserver ?? new UdpClient(m_serveripport);//stop closed it
-                m_serverwoker.RunWorkerAsync();
+                m_serverworker.RunWorkerAsync();
                 loger.Instance.Info("cmd server start!");
             }
             catch (Exception ex)
@@ -82,7 +82,7 @@ namespace TransCmd
         {
             try
             {
-                m_serverwoker.CancelAsync();
+                m_serverworker.CancelAsync();
                 m_cmdserver.Close();
                 m_cmdserver = null;
                 loger.Instance.Info("cmd server stop!");
@@ -101,9 +101,9 @@ namespace TransCmd
             {
                 m_serveripport = new IPEndPoint(IPAddress.Loopback, m_port);
                 m_cmdserver = new UdpClient(m_serveripport);
-                m_serverwoker = new BackgroundWorker();
-                m_serverwoker.WorkerSupportsCancellation = true;
-                m_serverwoker.DoWork += m_serverwoker_DoWork;
+                m_serverworker = new BackgroundWorker();
+                m_serverworker.WorkerSupportsCancellation = true;
+                m_serverworker.DoWork += m_serverworker_DoWork;
                 loger.Instance.Info(string.Format("cmd work init done, port: {0}", m_port));
             }
             catch (Exception ex)
@@ -117,21 +117,21 @@ namespace TransCmd
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void m_serverwoker_DoWork(object sender, DoWorkEventArgs e)
+        private void m_serverworker_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
                 IPEndPoint receiver = m_serveripport; //ip and port
-                while (!m_serverwoker.CancellationPending)
+                while (!m_serverworker.CancellationPending)
                 {  
                     try
                     {
-                        byte[] recevieData = m_cmdserver.Receive(ref receiver);
-                        string strRecevie = Encoding.UTF8.GetString(recevieData);//from UTF8
-                        loger.Instance.Debug(string.Format("cmd recv : {0}", strRecevie));
+                        byte[] receiveData = m_cmdserver.Receive(ref receiver);
+                        string strReceive = Encoding.UTF8.GetString(receiveData);//from UTF8
+                        loger.Instance.Debug(string.Format("cmd recv : {0}", strReceive));
                         if (OnCmdEvent != null)
                         {
-                            OnCmdEvent(strRecevie);
+                            OnCmdEvent(strReceive);
                         }
                     }
                     catch (SocketException sockerr)
@@ -180,7 +180,7 @@ namespace TransCmd
         /// <summary>
         /// 单例锁
         /// </summary>
-        private static readonly object m_singltonHelper = new object();
+        private static readonly object m_singletonHelper = new object();
 
         /// <summary>
         /// 发送指令到端口
